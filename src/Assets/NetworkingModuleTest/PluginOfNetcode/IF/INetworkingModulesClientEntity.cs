@@ -1,0 +1,4 @@
+public interface INetworkingModulesClientEntity 
+{
+    void recvWorldSnapshot(WorldSnapshotPacket snapshotPacket , long recvLength);
+}
