@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
-using NetworkingModuleDefines;
+using static NetworkingModuleDefines;
 
 //それぞれの対象はここを経由して行われる
 public class NetworkingModulesUseCase : IInputNetworkingModules

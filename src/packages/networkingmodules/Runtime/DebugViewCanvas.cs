@@ -1,7 +1,6 @@
 using System;
 using MLAPI;
 using UnityEngine;
-using UnityEngine.UI;
 using TMPro;
 
 #if UNITY_EDITOR || DEVELOPMENT_BUILD

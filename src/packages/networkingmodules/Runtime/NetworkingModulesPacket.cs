@@ -2,12 +2,8 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System;
 using MLAPI;
-using MLAPI.Connection;
 using MLAPI.Messaging;
 using MLAPI.Serialization.Pooled;
-using Unity.Burst;
-using Unity.Jobs;
-using Unity.Collections;
 using UnityEngine;
 
 /// <summary>

@@ -1,6 +1,6 @@
 using System.IO;
 using UnityEngine;
-using NetworkingModuleDefines;
+using static NetworkingModuleDefines;
 
 public interface INetworkingModulesServerEntity
 {

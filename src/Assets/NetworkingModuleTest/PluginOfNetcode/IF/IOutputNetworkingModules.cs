@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using UnityEngine;
 
-using NetworkingModuleDefines;
+using static NetworkingModuleDefines;
 
 public interface IOutputNetworkingModules
 {    

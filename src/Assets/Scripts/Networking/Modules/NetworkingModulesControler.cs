@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.IO.Compression;
-using MLAPI.Serialization;
 using MLAPI.Serialization.Pooled;
 using UnityEngine;
 using UnityEngine.Events;

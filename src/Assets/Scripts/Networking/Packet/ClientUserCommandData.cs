@@ -1,4 +1,3 @@
-using MLAPI.Serialization;
 using MLAPI.Serialization.Pooled;
 using System;
 using UnityEngine;
