@@ -89,16 +89,19 @@ public static class Program
     const int inputLength = 5;
 
     const string usage = "usage: server PORT PLAYERS [MATCH] | host PORT PLAYERS SECONDS [MATCH]"
-        + " | client PORT PLAYERS SECONDS [MATCH] | single PLAYERS SECONDS";
+        + " | client PORT PLAYERS SECONDS [MATCH] | single PLAYERS SECONDS, and " + NetworkingModulesBoot.NoNetStatViewArg + " to hide the debug view";
 
     public static int Main(string[] args)
     {
+        // 起動引数のうちモジュールが読むものは除く
+        args = Array.FindAll(args, arg => arg != NetworkingModulesBoot.NoNetStatViewArg);
         var boot = Scene.Build();
         var control = boot.ControlEvent;
         var presenter = boot.PresenterEvent;
         var useCase = boot.UseCase;
         var dataAccess = UnityEngine.Object.FindObjectOfType<NetworkingModulesDataAccess>();
         var viewText = UnityEngine.Object.FindObjectOfType<TextMeshProUGUI>();
+        var viewCanvas = UnityEngine.Object.FindObjectOfType<Canvas>();
         printPresenterEvents(presenter, useCase);
 
         // 最初のフレームで Start が済んでから開始する
@@ -147,7 +150,7 @@ public static class Program
         {
             while (lines.TryDequeue(out var line))
             {
-                if (!typed(line, control, dataAccess, viewText))
+                if (!typed(line, control, dataAccess, viewText, viewCanvas))
                 {
                     return 0;
                 }
@@ -185,7 +188,7 @@ public static class Program
     /// <summary>
     /// 打ち込まれた一行を実行する。quit なら false
     /// </summary>
-    static bool typed(string line, NetworkingModulesControlEvent control, NetworkingModulesDataAccess dataAccess, TextMeshProUGUI viewText)
+    static bool typed(string line, NetworkingModulesControlEvent control, NetworkingModulesDataAccess dataAccess, TextMeshProUGUI viewText, Canvas viewCanvas)
     {
         var words = line.Trim().Split(' ', 3);
         try
@@ -214,7 +217,7 @@ public static class Program
                     break;
                 case "status":
                     Console.WriteLine($"status {dataAccess.GetApprovalStatus()}");
-                    Console.WriteLine($"view {viewText.text?.Replace("\n", " ")}");
+                    Console.WriteLine($"view shown:{viewCanvas.enabled} {viewText.text?.Replace("\n", " ")}");
                     break;
                 case "stop":
                     control.StopAll();

@@ -82,7 +82,8 @@ public class PacketTests
             using (var writer = PooledNetworkWriter.Get(stream))
             {
                 command.Serialize(writer);
-                snapshot.Serialize(writer, command, new WorldSnapshotPacket(), true);
+                // 比較元と同じでも全部送る
+                snapshot.Serialize(writer, command, new WorldSnapshotPacket() { LastData = filled() }, true);
             }
             stream.Seek(0, System.IO.SeekOrigin.Begin);
             using (var reader = PooledNetworkReader.Get(stream))
@@ -102,7 +103,7 @@ public class PacketTests
         Assert.Equal(300, recvedSnapshot.LastCommandSequenceNumber);
         Assert.InRange(recvedSnapshot.ServerKeepTickTime, 0, System.TimeSpan.TicksPerMinute);
         // 全部送ったので空の比較元から元通りになる
-        Assert.Equal((1UL << WorldSnapshotData.BytesLength) - 1, recvedSnapshot.LastData.BytesMask);
+        Assert.Equal((1UL << WorldSnapshotData.UShortsLength) - 1, recvedSnapshot.LastData.UShortsMask);
         var rebuilt = new WorldSnapshotData();
         recvedSnapshot.LastData.UnDelta(new WorldSnapshotData(), rebuilt);
         assertSameValues(snapshot.LastData, rebuilt);
