@@ -49,6 +49,12 @@ public class NetworkingModulesDataAccess : MonoBehaviour, IDataAccessNetworkingM
     Dictionary<ulong, int> entries = new Dictionary<ulong, int>();
 
     /// <summary>
+    /// サーバーで受け取るコマンド。中身は ServerEntity が写し取るので使い回す
+    /// </summary>
+    ClientUserCommandPacket[] recvCommands = Enumerable.Range(0, CommandPacketSendPackCount)
+        .Select(_ => new ClientUserCommandPacket()).ToArray();
+
+    /// <summary>
     /// クライアントで受け取るスナップショット
     /// </summary>
     WorldSnapshotPacket recvSnapshotPacket = new WorldSnapshotPacket();
@@ -450,17 +456,15 @@ public class NetworkingModulesDataAccess : MonoBehaviour, IDataAccessNetworkingM
         {
             return;
         }
-        var commands = new ClientUserCommandPacket[CommandPacketSendPackCount];
         using (var reader = PooledNetworkReader.Get(stream))
         {
-            for (int i = 0; i < commands.Length; ++i)
+            foreach (var command in recvCommands)
             {
-                commands[i] = new ClientUserCommandPacket();
-                commands[i].Deserialize(reader);
-                commands[i].RecvedTickTime = DateTime.Now.Ticks;
+                command.Deserialize(reader);
+                command.RecvedTickTime = DateTime.Now.Ticks;
             }
         }
-        se.RecvedUserCommand(entryNumber, commands);
+        se.RecvedUserCommand(entryNumber, recvCommands);
     }
 
     void recvWorldSnapshot(ulong senderClientId, Stream stream)
