@@ -150,7 +150,7 @@ public static class Program
         {
             while (lines.TryDequeue(out var line))
             {
-                if (!typed(line, control, dataAccess, viewText, viewCanvas))
+                if (!typed(line, control, useCase, dataAccess, viewText, viewCanvas))
                 {
                     return 0;
                 }
@@ -188,7 +188,7 @@ public static class Program
     /// <summary>
     /// 打ち込まれた一行を実行する。quit なら false
     /// </summary>
-    static bool typed(string line, NetworkingModulesControlEvent control, NetworkingModulesDataAccess dataAccess, TextMeshProUGUI viewText, Canvas viewCanvas)
+    static bool typed(string line, NetworkingModulesControlEvent control, IInputNetworkingModules useCase, NetworkingModulesDataAccess dataAccess, TextMeshProUGUI viewText, Canvas viewCanvas)
     {
         var words = line.Trim().Split(' ', 3);
         try
@@ -218,6 +218,11 @@ public static class Program
                 case "status":
                     Console.WriteLine($"status {dataAccess.GetApprovalStatus()}");
                     Console.WriteLine($"view shown:{viewCanvas.enabled} {viewText.text?.Replace("\n", " ")}");
+                    // シミュレーションに渡る最新の安定したスナップショットと、自分の最新のコマンド
+                    useCase.WorldSnapshotSimulate((playerCountMax, ws, eucts, euctHead) =>
+                        Console.WriteLine($"simulate players:{playerCountMax} seq:{ws.Packet.SnapshotSequenceNumber}"
+                            + $" cseq:{ws.Packet.LastCommandSequenceNumber} head:{euctHead}"
+                            + $" input:{BitConverter.ToInt32(eucts[euctHead % eucts.Length].CommandPacket.CommandData.Bytes, 0)}"));
                     break;
                 case "stop":
                     control.StopAll();

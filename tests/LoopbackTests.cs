@@ -134,8 +134,22 @@ public class LoopbackTests
         server.WaitFor("approval .* deadline over:True");
         late.WaitFor("OnSingleChanged");
 
-        // サーバーが止まるとシングルになる
-        server.Type("stop");
+        // 追い出されたクライアントはシングルになり、承認後に空になったサーバーは解散する
+        server.Type("kick 1");
         b.WaitFor("OnSingleChanged");
+        server.WaitFor("OnServerShutdown");
+    }
+
+    [Fact]
+    public void HostLeftAloneTurnsSingle()
+    {
+        var port = freePort();
+        using var host = new ExampleProcess("host", port, 2, 30);
+        host.WaitFor("OnHostStarted");
+        using var client = new ExampleProcess("client", port, 2, 30);
+        host.WaitFor(@"OnClientConnected id:\d+ entry:1");
+
+        client.Type("leave");
+        host.WaitFor("OnSingleChanged");
     }
 }

@@ -50,6 +50,19 @@ public class ModuleTests : IDisposable
         Assert.Equal(new Vector3(1, 2, 3), snapshot.Packet.LastData.Vec3s[2]);
         Assert.Equal(0, boot.UseCase.GetMyEntryNumber());
         Assert.Contains("local mode", UnityEngine.Object.FindObjectOfType<TextMeshProUGUI>().text);
+
+        // シミュレーションには同じスナップショットと、42 を持つ最新のコマンドが渡る
+        var simulated = false;
+        boot.UseCase.WorldSnapshotSimulate((playerCountMax, ws, eucts, euctHead) =>
+        {
+            simulated = true;
+            Assert.Equal(2, playerCountMax);
+            Assert.Same(snapshot, ws);
+            var newest = eucts[euctHead % eucts.Length].CommandPacket;
+            Assert.Equal(42, newest.CommandData.Bytes[0]);
+            Assert.Equal(euctHead, newest.CommandSequenceNumber);
+        });
+        Assert.True(simulated);
     }
 
     [Fact]
@@ -74,5 +87,12 @@ public class ModuleTests : IDisposable
         Assert.True(dataAccess.IsApprovalEnd());
         Assert.NotEmpty(snapshots);
         Assert.Contains("host mode", UnityEngine.Object.FindObjectOfType<TextMeshProUGUI>().text);
+
+        // 止めたらサーバーでもクライアントでもなく、スナップショットも来ない
+        boot.ControlEvent.StopAll();
+        Assert.False(dataAccess.IsServer || dataAccess.IsClient);
+        var count = snapshots.Count;
+        Engine.Frame();
+        Assert.Equal(count, snapshots.Count);
     }
 }
