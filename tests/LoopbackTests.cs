@@ -74,7 +74,7 @@ sealed class ExampleProcess : IDisposable
 
 public class LoopbackTests
 {
-    static int freePort()
+    internal static int freePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Net;
-using System.Net.Sockets;
 using TMPro;
 using UnityEngine;
 using Xunit;
@@ -70,10 +68,7 @@ public class ModuleTests : IDisposable
     {
         var connected = new List<(ulong, int)>();
         boot.PresenterEvent.OnClientConnected += (id, entryNumber) => connected.Add((id, entryNumber));
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = LoopbackTests.freePort();
 
         boot.ControlEvent.StartHost(1, 1, DateTime.UtcNow.AddSeconds(30), port);
         Engine.Frame();
