@@ -23,6 +23,9 @@ public class ApprovalCheckTests
         Assert.True(approval.CheckPassword(connectionData("match[1]", deadline)));
         Assert.False(approval.CheckPassword(connectionData("match[2]", deadline)));
         Assert.False(approval.CheckPassword(connectionData("match[12]", deadline)));
+        // データが無い、またはパスワードより長くないと通さない
+        Assert.False(approval.CheckPassword(null));
+        Assert.False(approval.CheckPassword(Encoding.ASCII.GetBytes("match[1]")));
         // 最初に決まった締め切りのまま
         Assert.True(approval.IsValid);
         Assert.True(approval.IsDeadlineTimeOver());

@@ -168,9 +168,10 @@ public class ApprovalCheck
                         return false;
                     }
                 }
+                return true;
             }
         }
-        return true;
+        return false;
     }
 
     /// <summary>
