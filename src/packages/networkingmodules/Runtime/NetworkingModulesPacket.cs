@@ -261,8 +261,8 @@ public class EntityUserCommandTable
 /// </summary>
 public class NetworkingModulesClientEntity : INetworkingModulesClientEntity
 {
-    int myEntryNumber = (int)NetworkingModuleDefines.UnAssignedIntValue;
-    int playerCount = (int)NetworkingModuleDefines.UnAssignedIntValue;
+    int myEntryNumber = NetworkingModuleDefines.UnAssignedIntValue;
+    int playerCount = NetworkingModuleDefines.UnAssignedIntValue;
     bool isConnecting = false;
     bool isMatchMakeReady = false;
     ClientUserCommandData nextData = new ClientUserCommandData();

@@ -6,7 +6,7 @@ using UnityEngine;
 
 public class NetworkingModulesServerEntity : INetworkingModulesServerEntity
 {
-    int playerCount = (int)NetworkingModuleDefines.UnAssignedIntValue;
+    int playerCount = NetworkingModuleDefines.UnAssignedIntValue;
 
     // built Command Packet
     Dictionary<int, ClientUserCommandPacket> connectedClientCommandDict = new Dictionary<int, ClientUserCommandPacket>();

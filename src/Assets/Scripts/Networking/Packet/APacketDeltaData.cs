@@ -154,8 +154,7 @@ public abstract class APacketDeltaData
             {
                 if ((bitFlags & 1) != 0)
                 {
-                    var tmp = (byte)reader.ReadByte();
-                    datas[i] = (T)Convert.ChangeType(tmp, typeof(T));
+                    datas[i] = (T)Convert.ChangeType((byte)reader.ReadByte(), typeof(T));
                 }
                 i++;
             }
