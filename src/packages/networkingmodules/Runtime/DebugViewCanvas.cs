@@ -13,7 +13,7 @@ public class DebugViewCanvas : MonoBehaviour
 
     int updateCount;
     int lastUpdateCount;
-    float lastTimeMS;
+    float lastTimeSec;
     float fps;
     DebugViewRecieveSizeHistory recieveSizeHistory = null;
 
@@ -48,7 +48,7 @@ public class DebugViewCanvas : MonoBehaviour
     private void Update()
     {
         float currentTime = Time.time;
-        if ( currentTime - lastTimeMS < refreshTime )
+        if ( currentTime - lastTimeSec < refreshTime )
         {
             updateCount++;
             return;
@@ -57,7 +57,7 @@ public class DebugViewCanvas : MonoBehaviour
         fps = updateCount * refreshTimeInv;
         lastUpdateCount = updateCount;
         updateCount = 0;
-        lastTimeMS = currentTime;
+        lastTimeSec = currentTime;
     }
     /// <summary>
     /// 受け取ったスナップショットの情報を表示する

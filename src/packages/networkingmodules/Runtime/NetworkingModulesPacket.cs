@@ -274,7 +274,7 @@ public class NetworkingModulesClientEntity : INetworkingModulesClientEntity
     bool isChecked = true;   // 解析済みフラグ
 
     // DEBUG
-    float lastBuildMS;
+    float lastBuildSec;
     int buildCount;
     int recvWorldSnapshotCount;
     int recvWorldSnapshotSkipCount;
@@ -302,15 +302,15 @@ public class NetworkingModulesClientEntity : INetworkingModulesClientEntity
     {
         // DEBUG : 履歴を10秒単位で記録
         buildCount++;
-        const int historyDebugMS = 10;
-        float nowMS = UnityEngine.Time.time;
-        if ( historyDebugMS <= ( nowMS - lastBuildMS ) )
+        const int historyDebugSec = 10;
+        float nowSec = UnityEngine.Time.time;
+        if ( historyDebugSec <= ( nowSec - lastBuildSec ) )
         {
-            Debug.Log( $"Networking repo in {historyDebugMS}s Avr./sendCount:{buildCount / historyDebugMS}/recv count WS:{recvWorldSnapshotCount / historyDebugMS}/recv skip count WS:{recvWorldSnapshotSkipCount / historyDebugMS}/recv no skip count/ {( recvWorldSnapshotCount - recvWorldSnapshotSkipCount ) / historyDebugMS}" );
+            Debug.Log( $"Networking repo in {historyDebugSec}s Avr./sendCount:{buildCount / historyDebugSec}/recv count WS:{recvWorldSnapshotCount / historyDebugSec}/recv skip count WS:{recvWorldSnapshotSkipCount / historyDebugSec}/recv no skip count/ {( recvWorldSnapshotCount - recvWorldSnapshotSkipCount ) / historyDebugSec}" );
             buildCount = 0;
             recvWorldSnapshotCount = 0;
             recvWorldSnapshotSkipCount = 0;
-            lastBuildMS = nowMS;
+            lastBuildSec = nowSec;
         }
 
         ++lastCommandSequenceNumber;

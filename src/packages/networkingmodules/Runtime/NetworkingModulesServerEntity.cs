@@ -24,7 +24,7 @@ public class NetworkingModulesServerEntity : INetworkingModulesServerEntity
 
     // DEBUG
     int buildCount;
-    float lastBuildMS;
+    float lastBuildSec;
     IOutputNetworkingModules output;
 
     public NetworkingModulesServerEntity( int playerCount , IOutputNetworkingModules o )
@@ -68,11 +68,11 @@ public class NetworkingModulesServerEntity : INetworkingModulesServerEntity
 
         // DEBUG : 履歴を1秒単位で記録
         buildCount++;
-        const float historyDebugMs = 1.0f;
-        float nowMS = UnityEngine.Time.time;
-        if ( historyDebugMs <= ( nowMS - lastBuildMS ) )
+        const float historyDebugSec = 1.0f;
+        float nowSec = UnityEngine.Time.time;
+        if ( historyDebugSec <= ( nowSec - lastBuildSec ) )
         {
-            lastBuildMS = nowMS;
+            lastBuildSec = nowSec;
             buildCount = 0;
         }
 
